@@ -31,7 +31,7 @@ public static class WindowEnumerator
             if (string.IsNullOrWhiteSpace(title))
                 return true;
 
-            _ = NativeMethods.GetWindowThreadProcessId(hWnd, out uint pid);
+            NativeMethods.GetWindowThreadProcessId(hWnd, out uint pid);
             if (pid == ownProcessId)
                 return true;
 

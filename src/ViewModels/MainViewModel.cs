@@ -291,7 +291,7 @@ public sealed class MainViewModel : ObservableObject
 
         var choice = PromptPostRecording?.Invoke(screenPath, speakerPath);
         // A missing prompt hook yields null, which discards the recording.
-        if (choice == PostRecordingChoice.Keep)
+        if (choice == PostRecordingChoice.Save)
             SaveRecording(screenPath, speakerPath, duration);
         else
             DiscardRecording(screenPath);

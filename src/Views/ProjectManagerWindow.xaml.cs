@@ -69,7 +69,7 @@ public partial class ProjectManagerWindow : Window
         // project, and Cancel does nothing.
         var answer = MessageBox.Show(this, string.Format(Loc.S("ProjectManager_ConfirmRemoveFormat"), project.Name), Loc.S("ProjectManager_Title"), MessageBoxButton.YesNoCancel, MessageBoxImage.Warning);
         if (answer == MessageBoxResult.Cancel) return;
-        ProjectStore.RemoveProject(project.FolderPath, deleteRecordings: answer == MessageBoxResult.Yes);
+        ProjectStore.RemoveProject(project.FolderPath, deleteFiles: answer == MessageBoxResult.Yes);
         // Refreshed with no path, so the removed project cannot stay selected.
         RefreshProjects();
     }

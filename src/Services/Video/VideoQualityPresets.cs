@@ -8,12 +8,12 @@ namespace CaptureStudio.Services.Video;
 public static class VideoQualityPresets
 {
     /// <summary>
-    /// Bitrates are in bits per second; unknown values fall back to Balanced.
+    /// Bitrates are in bits per second; unknown values fall back to Medium.
     /// </summary>
     public static int ScreenBitrate(VideoQuality quality) => quality switch
     {
         VideoQuality.Low => 800_000,
-        VideoQuality.Balanced => 2_000_000,
+        VideoQuality.Medium => 2_000_000,
         VideoQuality.High => 4_000_000,
         _ => 2_000_000
     };
@@ -21,7 +21,7 @@ public static class VideoQualityPresets
     public static int SpeakerBitrate(VideoQuality quality) => quality switch
     {
         VideoQuality.Low => 500_000,
-        VideoQuality.Balanced => 1_200_000,
+        VideoQuality.Medium => 1_200_000,
         VideoQuality.High => 2_500_000,
         _ => 1_200_000
     };
@@ -32,7 +32,7 @@ public static class VideoQualityPresets
     public static int AudioBitrate(VideoQuality quality) => quality switch
     {
         VideoQuality.Low => 64_000,
-        VideoQuality.Balanced => 96_000,
+        VideoQuality.Medium => 96_000,
         VideoQuality.High => 128_000,
         _ => 96_000
     };

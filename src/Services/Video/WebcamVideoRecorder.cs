@@ -130,6 +130,16 @@ public sealed partial class WebcamVideoRecorder : IDisposable
     }
 
     /// <summary>
+    /// Shuts the media source down, releases it and clears the field.
+    /// </summary>
+    private static void ShutdownSource(ref IMFMediaSource? source)
+    {
+        source?.Shutdown();
+        source?.Dispose();
+        source = null;
+    }
+
+    /// <summary>
     /// Matches cameras by symbolic link and microphones by audio endpoint id; throws if the device
     /// is gone.
     /// </summary>
