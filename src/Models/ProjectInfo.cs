@@ -18,8 +18,8 @@ public sealed class RecordingEntry
     public string? SpeakerVideoPath { get; init; }
 
     /// <summary>
-    /// Local date and duration as mm:ss; the duration shows only its minutes and seconds parts.
+    /// Local date and duration in whole minutes and seconds, so 1:05:30 shows as 65:30.
     /// </summary>
     public override string ToString() =>
-        $"{RecordedAtUtc.ToLocalTime():dd.MM.yyyy HH:mm} · {Duration:mm\\:ss}" + (HasSpeakerVideo ? " · 🎤" : "");
+        $"{RecordedAtUtc.ToLocalTime():dd.MM.yyyy HH:mm} · {(int)Duration.TotalMinutes:00}:{Duration.Seconds:00}" + (HasSpeakerVideo ? " · 🎤" : "");
 }

@@ -75,9 +75,8 @@ public static class ProjectStore
             JsonSerializer.Serialize(manifest, new JsonSerializerOptions { WriteIndented = true }));
 
         var folders = LoadRegistry();
-        // This check is case-sensitive, unlike the removal in RemoveProject, so the same folder
-        // with different casing can be listed twice.
-        if (!folders.Contains(folder))
+        // Compared ignoring case, as in RemoveProject, since Windows paths ignore case.
+        if (!folders.Contains(folder, StringComparer.OrdinalIgnoreCase))
             folders.Add(folder);
         SaveRegistry(folders);
 

@@ -395,8 +395,9 @@ public sealed class MainViewModel : ObservableObject
         if (_recording is null)
             return;
 
-        // The mm:ss format wraps after an hour, so 1:05:30 shows as 05:30.
-        RecordingInfo = (DateTime.Now - _recordingStartedAt).ToString("mm\\:ss");
+        // Whole minutes and seconds, so 1:05:30 shows as 65:30.
+        var elapsed = DateTime.Now - _recordingStartedAt;
+        RecordingInfo = $"{(int)elapsed.TotalMinutes:00}:{elapsed.Seconds:00}";
     }
 
     private static string CreateTempDir()

@@ -259,7 +259,7 @@ public partial class VideoPlaybackControl : UserControl
 
         PositionSlider.Value = position.TotalSeconds;
         var duration = ScreenPlayer.NaturalDuration.HasTimeSpan ? ScreenPlayer.NaturalDuration.TimeSpan : TimeSpan.Zero;
-        TimeText.Text = $"{position:mm\\:ss} / {duration:mm\\:ss}";
+        TimeText.Text = $"{(int)position.TotalMinutes:00}:{position.Seconds:00} / {(int)duration.TotalMinutes:00}:{duration.Seconds:00}";
     }
 
     private void PositionSlider_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)

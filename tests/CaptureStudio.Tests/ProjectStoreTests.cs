@@ -1,3 +1,4 @@
+using CaptureStudio.Models;
 using CaptureStudio.Services;
 using Xunit;
 
@@ -15,5 +16,32 @@ public class ProjectStoreTests
         var listed = Assert.Single(ProjectStore.ListProjects(), p => p.FolderPath == created.FolderPath);
         Assert.Equal("Kundenschulung", listed.Name);
         Assert.Equal(Path.Combine(parent, "Kundenschulung"), listed.FolderPath);
+    }
+
+    [Fact]
+    public void CreatingAProjectAgainWithTheParentInOtherCasingListsItOnce()
+    {
+        var parent = Path.Combine(TestEnvironment.NewFolder(), "Videos");
+        var folder = ProjectStore.CreateProject(parent, "Demo").FolderPath;
+
+        ProjectStore.CreateProject(parent.Replace("Videos", "VIDEOS"), "Demo");
+
+        Assert.Single(ProjectStore.ListProjects(), p => string.Equals(p.FolderPath, folder, StringComparison.OrdinalIgnoreCase));
+    }
+
+    [Fact]
+    public void RecordingOfMoreThanAnHourShowsItsWholeMinutes()
+    {
+        var recording = new RecordingEntry
+        {
+            Id = "r",
+            RecordedAtUtc = DateTime.UtcNow,
+            Duration = new TimeSpan(1, 5, 30),
+            HasSpeakerVideo = false,
+            FolderPath = "",
+            ScreenVideoPath = "",
+        };
+
+        Assert.EndsWith(" · 65:30", recording.ToString());
     }
 }
