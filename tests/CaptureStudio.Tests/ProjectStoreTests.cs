@@ -30,6 +30,86 @@ public class ProjectStoreTests
     }
 
     [Fact]
+    public void SavedRecordingsAreListedNewestFirstWithTheirVideosAndPage()
+    {
+        var project = ProjectStore.CreateProject(TestEnvironment.NewFolder(), "Aufnahmen");
+        var (screen, speaker) = TempVideos();
+
+        var withSpeaker = ProjectStore.SaveRecording(project.FolderPath, screen, speaker, TimeSpan.FromSeconds(90));
+        var screenOnly = ProjectStore.SaveRecording(project.FolderPath, screen, null, TimeSpan.FromSeconds(30));
+        var listed = ProjectStore.ListRecordings(project.FolderPath);
+
+        Assert.Equal(new[] { screenOnly.Id, withSpeaker.Id }, listed.Select(r => r.Id));
+        Assert.Equal((true, Path.Combine(withSpeaker.FolderPath, "speaker.mp4")), (listed[1].HasSpeakerVideo, listed[1].SpeakerVideoPath));
+        Assert.Equal((false, null), (listed[0].HasSpeakerVideo, listed[0].SpeakerVideoPath));
+        Assert.Equal(TimeSpan.FromSeconds(90), listed[1].Duration);
+        Assert.Equal("speaker", File.ReadAllText(listed[1].SpeakerVideoPath!));
+        Assert.All(listed, r =>
+        {
+            Assert.Equal(Path.Combine(r.FolderPath, "screen.mp4"), r.ScreenVideoPath);
+            Assert.Equal("screen", File.ReadAllText(r.ScreenVideoPath));
+            Assert.True(File.Exists(Path.Combine(r.FolderPath, "combined.html")));
+        });
+    }
+
+    [Fact]
+    public void ExportCopiesTheVideosAndWritesThePage()
+    {
+        var project = ProjectStore.CreateProject(TestEnvironment.NewFolder(), "Export");
+        var (screen, speaker) = TempVideos();
+        var recording = ProjectStore.SaveRecording(project.FolderPath, screen, speaker, TimeSpan.FromSeconds(5));
+        var target = Path.Combine(TestEnvironment.NewFolder(), "Ziel");
+
+        ProjectStore.ExportRecording(recording, target);
+
+        Assert.Equal("screen", File.ReadAllText(Path.Combine(target, "screen.mp4")));
+        Assert.Equal("speaker", File.ReadAllText(Path.Combine(target, "speaker.mp4")));
+        Assert.Contains("src=\"speaker.mp4\"", File.ReadAllText(Path.Combine(target, "combined.html")));
+    }
+
+    [Fact]
+    public void DeleteRecordingRemovesOnlyThatRecording()
+    {
+        var project = ProjectStore.CreateProject(TestEnvironment.NewFolder(), "Löschen");
+        var (screen, _) = TempVideos();
+        var deleted = ProjectStore.SaveRecording(project.FolderPath, screen, null, TimeSpan.FromSeconds(1));
+        var kept = ProjectStore.SaveRecording(project.FolderPath, screen, null, TimeSpan.FromSeconds(2));
+
+        ProjectStore.DeleteRecording(deleted.FolderPath);
+
+        Assert.False(Directory.Exists(deleted.FolderPath));
+        Assert.Equal(new[] { kept.Id }, ProjectStore.ListRecordings(project.FolderPath).Select(r => r.Id));
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void RemovedProjectLeavesTheListAndKeepsItsFolderUnlessFilesAreDeleted(bool deleteFiles)
+    {
+        var project = ProjectStore.CreateProject(TestEnvironment.NewFolder(), "Entfernen");
+
+        ProjectStore.RemoveProject(project.FolderPath, deleteFiles);
+
+        Assert.DoesNotContain(ProjectStore.ListProjects(), p => p.FolderPath == project.FolderPath);
+        Assert.Equal(!deleteFiles, Directory.Exists(project.FolderPath));
+    }
+
+    [Fact]
+    public void ProjectWhoseManifestIsGoneIsDroppedFromTheRegistry()
+    {
+        var project = ProjectStore.CreateProject(TestEnvironment.NewFolder(), "Verwaist");
+        var manifest = Path.Combine(project.FolderPath, "project.json");
+        var content = File.ReadAllText(manifest);
+        File.Delete(manifest);
+
+        Assert.DoesNotContain(ProjectStore.ListProjects(), p => p.FolderPath == project.FolderPath);
+
+        // Dropped for good: the manifest coming back does not register the folder again.
+        File.WriteAllText(manifest, content);
+        Assert.DoesNotContain(ProjectStore.ListProjects(), p => p.FolderPath == project.FolderPath);
+    }
+
+    [Fact]
     public void RecordingOfMoreThanAnHourShowsItsWholeMinutes()
     {
         var recording = new RecordingEntry
@@ -43,5 +123,16 @@ public class ProjectStoreTests
         };
 
         Assert.EndsWith(" · 65:30", recording.ToString());
+    }
+
+    /// <summary>Temporary files that stand in for a recorded screen and speaker video.</summary>
+    private static (string Screen, string Speaker) TempVideos()
+    {
+        var folder = TestEnvironment.NewFolder();
+        var screen = Path.Combine(folder, "screen.mp4");
+        var speaker = Path.Combine(folder, "speaker.mp4");
+        File.WriteAllText(screen, "screen");
+        File.WriteAllText(speaker, "speaker");
+        return (screen, speaker);
     }
 }
