@@ -208,7 +208,6 @@ public sealed class IMFMediaBuffer : IDisposable
 
     public void Lock(out IntPtr buffer, out int maxLength, out int currentLength)
     {
-        ObjectDisposedException.ThrowIf(_memory == IntPtr.Zero, this);
         buffer = _memory;
         maxLength = _maxLength;
         currentLength = _currentLength;
