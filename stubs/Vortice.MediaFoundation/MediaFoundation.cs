@@ -259,7 +259,7 @@ public sealed class IMFSample : IDisposable
 /// <summary>Creates the output file and writes each sample's bytes into it in order.</summary>
 public sealed class IMFSinkWriter : IDisposable
 {
-    private readonly List<IMFMediaType> _streams = new();
+    private int _streamCount;
     private FileStream? _output;
     private bool _writing;
 
@@ -268,22 +268,18 @@ public sealed class IMFSinkWriter : IDisposable
         _output = new FileStream(outputPath, FileMode.Create, FileAccess.Write);
     }
 
-    public int AddStream(IMFMediaType targetMediaType)
-    {
-        _streams.Add(targetMediaType);
-        return _streams.Count - 1;
-    }
+    public int AddStream(IMFMediaType targetMediaType) => _streamCount++;
 
     public void SetInputMediaType(int streamIndex, IMFMediaType inputMediaType, IMFAttributes? encodingParameters)
     {
-        ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual((uint)streamIndex, (uint)_streams.Count, nameof(streamIndex));
+        ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual((uint)streamIndex, (uint)_streamCount, nameof(streamIndex));
     }
 
     public void BeginWriting() => _writing = true;
 
     public void WriteSample(int streamIndex, IMFSample sample)
     {
-        ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual((uint)streamIndex, (uint)_streams.Count, nameof(streamIndex));
+        ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual((uint)streamIndex, (uint)_streamCount, nameof(streamIndex));
         if (!_writing || _output is null)
             throw new InvalidOperationException("BeginWriting must come before WriteSample, and Finalize after it.");
         foreach (var buffer in sample.Buffers)
