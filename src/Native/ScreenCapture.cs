@@ -14,13 +14,21 @@ public static class ScreenCapture
         width = Math.Max(1, width);
         height = Math.Max(1, height);
         var bmp = new Bitmap(width, height, PixelFormat.Format32bppArgb);
-        using var g = Graphics.FromImage(bmp);
-        // Screen copies are serialized across threads.
-        lock (CaptureLock)
+        try
         {
-            g.CopyFromScreen(x, y, 0, 0, new Size(width, height), CopyPixelOperation.SourceCopy);
+            using var g = Graphics.FromImage(bmp);
+            // Screen copies are serialized across threads.
+            lock (CaptureLock)
+            {
+                g.CopyFromScreen(x, y, 0, 0, new Size(width, height), CopyPixelOperation.SourceCopy);
+            }
+            return bmp;
         }
-        return bmp;
+        catch
+        {
+            bmp.Dispose();
+            throw;
+        }
     }
 
     public static Bitmap? CaptureWindow(IntPtr hWnd)

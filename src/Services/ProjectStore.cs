@@ -29,7 +29,7 @@ public static class ProjectStore
     {
         // Registry entries are full folder paths; an unreadable registry yields an empty list, so
         // nothing is pruned from it.
-        var folders = LoadRegistry();
+        var folders = LoadRegistry(emptyIfUnreadable: true);
         var result = new List<ProjectInfo>();
         var valid = new List<string>();
         foreach (var folder in folders)
@@ -49,12 +49,13 @@ public static class ProjectStore
             }
             catch
             {
-                // Defektes Manifest: Projekt wird ausgelassen.
+                // Defektes oder gesperrtes Manifest: Projekt wird ausgelassen, bleibt aber gemerkt.
+                valid.Add(folder);
             }
         }
 
-        // Rewrites only when something was dropped. A folder whose manifest is unreadable is
-        // dropped too, not only a missing one.
+        // Rewrites only when something was dropped: a folder whose manifest is missing, not one
+        // whose manifest is unreadable.
         if (valid.Count != folders.Count)
             SaveRegistry(valid); // tote Eintraege bereinigen
 
@@ -237,7 +238,11 @@ public static class ProjectStore
             settings.SpeakerVideoSize);
     }
 
-    private static List<string> LoadRegistry()
+    /// <summary>
+    /// A missing registry is an empty list; an unreadable one throws unless
+    /// <paramref name="emptyIfUnreadable"/>, so no change is saved over the projects it holds.
+    /// </summary>
+    private static List<string> LoadRegistry(bool emptyIfUnreadable = false)
     {
         try
         {
@@ -245,7 +250,7 @@ public static class ProjectStore
                 return new List<string>();
             return JsonSerializer.Deserialize<List<string>>(File.ReadAllText(RegistryPath)) ?? new List<string>();
         }
-        catch
+        catch when (emptyIfUnreadable)
         {
             return new List<string>();
         }

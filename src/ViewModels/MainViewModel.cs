@@ -224,9 +224,10 @@ public sealed class MainViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            // Start failed, so the session is released here and no state is changed; the temp
-            // folder remains.
+            // Start failed, so the session and its temp folder are released here and no state is
+            // changed.
             session.Dispose();
+            DeleteTempDir(screenPath);
             Notify?.Invoke(string.Format(Loc.S("MVM_VideoRecordingErrorFormat"), ex.Message), true);
             return;
         }

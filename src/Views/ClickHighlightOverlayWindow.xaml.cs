@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
@@ -114,9 +115,9 @@ public partial class ClickHighlightOverlayWindow : Window
         {
             Stroke = (Brush)FindResource("Accent"),
             StrokeThickness = 3,
-            Data = System.Windows.Media.Geometry.Parse(
+            Data = System.Windows.Media.Geometry.Parse(string.Create(CultureInfo.InvariantCulture,
                 $"M {position.X - 20},{position.Y} L {position.X + 20},{position.Y} " +
-                $"M {position.X},{position.Y - 20} L {position.X},{position.Y + 20}")
+                $"M {position.X},{position.Y - 20} L {position.X},{position.Y + 20}"))
         };
         EffectCanvas.Children.Add(path);
 

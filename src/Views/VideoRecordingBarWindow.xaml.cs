@@ -15,7 +15,7 @@ public partial class VideoRecordingBarWindow : Window
         Loaded += (_, _) =>
         {
             // Bottom-center of the work area.
-            Left = (SystemParameters.WorkArea.Width - ActualWidth) / 2;
+            Left = SystemParameters.WorkArea.Left + (SystemParameters.WorkArea.Width - ActualWidth) / 2;
             // Keeps a 12-pixel gap above the bottom edge of the work area.
             Top = SystemParameters.WorkArea.Bottom - ActualHeight - 12;
         };

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using CaptureStudio.Models;
 using CaptureStudio.Services;
 using Xunit;
@@ -107,6 +108,38 @@ public class ProjectStoreTests
         // Dropped for good: the manifest coming back does not register the folder again.
         File.WriteAllText(manifest, content);
         Assert.DoesNotContain(ProjectStore.ListProjects(), p => p.FolderPath == project.FolderPath);
+    }
+
+    [Fact]
+    public void ProjectWhoseManifestIsBrieflyLockedStaysRegistered()
+    {
+        var project = ProjectStore.CreateProject(TestEnvironment.NewFolder(), "Gesperrt");
+
+        using (File.Open(Path.Combine(project.FolderPath, "project.json"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.DoesNotContain(ProjectStore.ListProjects(), p => p.FolderPath == project.FolderPath);
+
+        Assert.Contains(ProjectStore.ListProjects(), p => p.FolderPath == project.FolderPath);
+    }
+
+    [Fact]
+    public void UnreadableRegistryIsNeitherOverwrittenNorEmptiedByCreatingOrRemovingAProject()
+    {
+        var known = ProjectStore.CreateProject(TestEnvironment.NewFolder(), "Bekannt");
+        var registry = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CaptureStudio", "projects.json");
+        var content = File.ReadAllText(registry);
+        var truncated = content[..^3];
+        File.WriteAllText(registry, truncated);
+        try
+        {
+            Assert.ThrowsAny<JsonException>(() => ProjectStore.CreateProject(TestEnvironment.NewFolder(), "Neu"));
+            Assert.ThrowsAny<JsonException>(() => ProjectStore.RemoveProject(known.FolderPath, deleteFiles: true));
+            Assert.Equal(truncated, File.ReadAllText(registry));
+            Assert.True(Directory.Exists(known.FolderPath));
+        }
+        finally
+        {
+            File.WriteAllText(registry, content);
+        }
     }
 
     [Fact]

@@ -30,7 +30,7 @@ public static class CaptureDeviceEnumerator
         foreach (var activate in activates)
         {
             using var _guard = activate; // den IMFActivate selbst immer freigeben
-            var deviceAttributes = activate.QueryInterface<IMFAttributes>();
+            using var deviceAttributes = activate.QueryInterface<IMFAttributes>();
 
             var name = deviceAttributes.FriendlyName;
             // Microphones are identified by the audio endpoint id, cameras by the symbolic link;

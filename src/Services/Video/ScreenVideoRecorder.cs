@@ -47,6 +47,8 @@ public sealed class ScreenVideoRecorder : IDisposable
             probe.UnlockBits(data);
         }
 
+        // Releases the encoder that a capture loop which ended on an error left open.
+        _encoder?.Dispose();
         _encoder = new MediaFoundationEncoder();
         _encoder.ConfigureVideo(outputPath, region.Width, region.Height, stride, _frameRate, bitrate, VideoFormatGuids.Rgb24);
         // Writing starts before the thread runs, so the first frame can be written right away.
@@ -102,7 +104,8 @@ public sealed class ScreenVideoRecorder : IDisposable
         }
         catch (Exception ex)
         {
-            // Any capture or encode error ends the loop; the encoder stays open until Stop.
+            // Any capture or encode error ends the loop; the encoder stays open until Stop or the
+            // next Start.
             Error?.Invoke(ex);
         }
     }

@@ -12,6 +12,8 @@ public sealed class VideoRecordingSession : IDisposable
     private readonly ScreenVideoRecorder _screenRecorder = new();
     private WebcamVideoRecorder? _webcamRecorder;
 
+    public VideoRecordingSession() => _screenRecorder.Error += ex => Error?.Invoke(ex);
+
     public string ScreenVideoPath { get; private set; } = "";
     public string? SpeakerVideoPath { get; private set; }
 
@@ -28,17 +30,16 @@ public sealed class VideoRecordingSession : IDisposable
         VideoQuality quality)
     {
         ScreenVideoPath = screenOutputPath;
-        // The handler is added on every Start, so restarting the same session forwards each screen
-        // error more than once.
-        _screenRecorder.Error += ex => Error?.Invoke(ex);
+        SpeakerVideoPath = null;
         _screenRecorder.Start(region, screenOutputPath, frameRate, VideoQualityPresets.ScreenBitrate(quality));
 
         // The speaker video is recorded only when both a camera and an output path are given;
-        // otherwise only the screen is recorded and SpeakerVideoPath keeps its last value.
+        // otherwise only the screen is recorded and SpeakerVideoPath stays null.
         if (string.IsNullOrEmpty(cameraDeviceId) || string.IsNullOrEmpty(speakerOutputPath))
             return;
 
         SpeakerVideoPath = speakerOutputPath;
+        _webcamRecorder?.Dispose();
         _webcamRecorder = new WebcamVideoRecorder();
         _webcamRecorder.Error += ex => Error?.Invoke(ex);
         _webcamRecorder.FramePreview += (data, w, h, s) => FramePreview?.Invoke(data, w, h, s);

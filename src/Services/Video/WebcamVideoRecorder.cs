@@ -59,6 +59,8 @@ public sealed partial class WebcamVideoRecorder : IDisposable
         if (string.IsNullOrEmpty(cameraDeviceId))
             throw new ArgumentException("Keine Kamera ausgewählt.", nameof(cameraDeviceId));
 
+        // Releases what a capture loop that ended on an error left open.
+        Stop();
         _scope = new MediaFoundationScope();
         _stopRequested = false;
         // One clock shared by both loops, so video and audio timestamps share the same zero.
@@ -153,7 +155,7 @@ public sealed partial class WebcamVideoRecorder : IDisposable
         {
             // Every enumerated activation object is disposed, including the one that matched.
             using var device = activate;
-            IMFAttributes deviceAttrs = device.QueryInterface<IMFAttributes>();
+            using IMFAttributes deviceAttrs = device.QueryInterface<IMFAttributes>();
             string current = isAudio ? deviceAttrs.AudioEndPointID : deviceAttrs.SymbolicLink;
 
             if (current == deviceId)
