@@ -41,7 +41,7 @@ public partial class LicenseActivationWindow : Window
         }
         else if (_trial.DaysRemaining > 0)
         {
-            StateText.Text = string.Format(Loc.S("License_Activation_State_Trial"), _trial.DaysRemaining, 14);
+            StateText.Text = string.Format(Loc.S("License_Activation_State_Trial"), _trial.DaysRemaining, TrialService.TrialDays);
             StateText.Foreground = (System.Windows.Media.Brush)FindResource("TextSecondary");
         }
         else

@@ -68,11 +68,9 @@ public partial class MainWindow : Window
 
     private void UpdateTrialStatus()
     {
-        // The 14 passed here is the trial length shown as "n of 14" days; it is not read from
-        // TrialService, so the two must be kept in step by hand.
         TrialStatusText.Text = _trial.HasValidLicense
             ? Loc.S("MVM_LicensedStatus")
-            : string.Format(Loc.S("MVM_TrialStatusFormat"), _trial.DaysRemaining, 14);
+            : string.Format(Loc.S("MVM_TrialStatusFormat"), _trial.DaysRemaining, TrialService.TrialDays);
     }
 
     private void OpenSettings_Click(object sender, RoutedEventArgs e)

@@ -95,7 +95,7 @@ public partial class SettingsWindow : Window
     {
         TrialStatusText.Text = _trial.HasValidLicense
             ? Loc.S("MVM_LicensedStatus")
-            : string.Format(Loc.S("MVM_TrialStatusFormat"), _trial.DaysRemaining, 14);
+            : string.Format(Loc.S("MVM_TrialStatusFormat"), _trial.DaysRemaining, TrialService.TrialDays);
     }
 
     private void OpenLicenseActivation_Click(object sender, RoutedEventArgs e)
