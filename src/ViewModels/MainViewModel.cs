@@ -1,14 +1,11 @@
 using System.Drawing;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using CaptureStudio.Models;
 using CaptureStudio.Services;
 using CaptureStudio.Services.Video;
 using CaptureStudio.Localization;
-using MessageBox = System.Windows.MessageBox;
 using PtPoint = System.Windows.Point;
-using PtRect = System.Windows.Rect;
 
 namespace CaptureStudio.ViewModels;
 
@@ -248,13 +245,13 @@ public sealed class MainViewModel : ObservableObject
 
         // Reloaded from disk because click highlighting is not held in this view model; the style
         // is captured once for the whole recording.
-        var siteSettings = AppSettingsStore.Load();
-        if (siteSettings.ClickHighlightEnabled)
+        var settings = AppSettingsStore.Load();
+        if (settings.ClickHighlightEnabled)
         {
             ShowClickHighlightOverlay?.Invoke(target.Region);
             _clickHighlighter = new MouseClickHighlighter(target.Region);
             _clickHighlighter.Click += pos =>
-                DrawClickHighlight?.Invoke(pos, siteSettings.ClickHighlightStyle);
+                DrawClickHighlight?.Invoke(pos, settings.ClickHighlightStyle);
             _clickHighlighter.Start();
         }
 
