@@ -104,9 +104,9 @@ public sealed class MediaFoundationEncoder : IDisposable
         _writingStarted = true;
     }
 
-    public void WriteVideoFrame(byte[] rgb24Frame, long timestamp100ns, long duration100ns)
+    public void WriteVideoFrame(byte[] frame, long timestamp100ns, long duration100ns)
     {
-        WriteSample(_videoStreamIndex, rgb24Frame, timestamp100ns, duration100ns);
+        WriteSample(_videoStreamIndex, frame, timestamp100ns, duration100ns);
     }
 
     public void WriteAudioSamples(byte[] pcmBlock, long timestamp100ns, long duration100ns)
