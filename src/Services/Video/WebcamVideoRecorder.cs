@@ -4,7 +4,7 @@ using Vortice.MediaFoundation;
 
 namespace CaptureStudio.Services.Video;
 
-public sealed partial class WebcamVideoRecorder : IDisposable
+public sealed class WebcamVideoRecorder : IDisposable
 {
     /// <summary>
     /// Tried in this order; the first non-H264, non-MJPG native type with an exact match wins,
